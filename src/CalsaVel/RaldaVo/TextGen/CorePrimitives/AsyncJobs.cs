@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Collections;
+using Sony.RaldaVo.TextGen.CorePrimitives;
 
 namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 {

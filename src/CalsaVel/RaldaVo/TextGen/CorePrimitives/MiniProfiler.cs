@@ -196,6 +196,7 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 				TextWriterTraceListener traceFile = new TextWriterTraceListener(fileName);
 
 				Trace.Listeners.Add(traceFile);
+				Trace.WriteLine("");
 
 				MiniProfiler singleton = Instance;
 				foreach (DictionaryEntry record in singleton.threadStorageList)
@@ -220,9 +221,13 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 						string description = (string)entry.Key;
 						double timeMs = singleton.ConvertToTime(sample.TimeSpentInBlock) / sample.Iterations;
 						double totalPercent = ((double) sample.TimeSpentInBlock / (double) allTicks);
+						Trace.WriteLine(description + String.Format("[{0}]: {1:.####}ms, {2:.##%}", sample.Iterations, timeMs, totalPercent));
 						numIterations = sample.Iterations;
 						allMs += timeMs;
 					}
+					Trace.WriteLine("-----------------------------------------------------");
+					Trace.WriteLine(String.Format("Average iteration time[{0}] {1:.####}ms", numIterations, allMs));
+					Trace.WriteLine("");
 				}
 				Trace.Listeners.Remove(traceFile);
 				traceFile.Close();

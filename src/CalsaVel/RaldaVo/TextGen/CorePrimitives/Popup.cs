@@ -55,10 +55,9 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
                     PopupDissmissed(this, PopupForm, external);
 
                 Parent.RemoveOwnedForm(PopupForm);
-                PopupForm.Close();
-                
                 filter.Detach();
                 filter = null;
+                PopupForm.Close();
             }
 
         }

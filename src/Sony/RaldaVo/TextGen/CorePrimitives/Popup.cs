@@ -195,13 +195,11 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 					PopupDissmissed(this, PopupForm, external);
 				}
 				Parent.RemoveOwnedForm(PopupForm);
-				// Close raises Closed, which calls OnClose again while filter is still set. Both
-				// calls then run the handler and detach, so the filter must be cleared before
-				// Close for a single dismissal.
-				PopupForm.Close();
-
 				filter.Detach();
 				filter = null;
+				// Close raises Closed, which calls OnClose again; the filter is already cleared,
+				// so that call does nothing.
+				PopupForm.Close();
 			}
 		}
 

@@ -14,6 +14,8 @@ using System.Collections.Generic;
 
 using System.Reflection;
 
+using CalsaVel.RaldaVo.TextGen.CorePrimitives;
+
 
 
 namespace Sony.RaldaVo.TextGen.CorePrimitives
