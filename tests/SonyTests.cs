@@ -410,6 +410,32 @@ namespace RaldaVo.Tests
 		}
 
 		[Fact]
+		public void PopupIsDismissedByAMouseDownOutsideIt()
+		{
+			using (Form parent = new Form())
+			{
+				parent.Show();
+				Form form = new Form();
+				form.Size = new Size(200, 120);
+				List<bool> told = new List<bool>();
+				Popup popup = new Popup(parent, form, (sender, f, external) => told.Add(external));
+				popup.Show(new Point(100, 100));
+				IMessageFilter filter = (IMessageFilter)typeof(Popup).GetField("filter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+				Message down = Message.Create(IntPtr.Zero, 0x0201, IntPtr.Zero, IntPtr.Zero);
+
+				Cursor.Position = new Point(180, 160);
+				Assert.False(filter.PreFilterMessage(ref down));
+				Assert.Empty(told);
+				Assert.True(form.Visible);
+
+				Cursor.Position = new Point(600, 420);
+				Assert.False(filter.PreFilterMessage(ref down));
+				Assert.Equal(new[] { true }, told);
+				Assert.False(form.Visible);
+			}
+		}
+
+		[Fact]
 		public void CustomThreadPoolRunsItemsOnItsOwnThreads()
 		{
 			CustomThreadPool pool = new CustomThreadPool(2);

@@ -98,7 +98,8 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
             public void Detach() { Application.RemoveMessageFilter(this); }
 
             /// <summary>
-            /// Mouse-down messages are matched but not acted on, and every message is passed on.
+            /// A mouse-down outside the pop-up form dismisses it as external, and every message is
+            /// passed on.
             /// </summary>
             public bool PreFilterMessage(ref System.Windows.Forms.Message message)
             {
@@ -115,7 +116,8 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
                         case WM_MBUTTONDOWN:
                             {
                                 Point pt = Cursor.Position;
-
+                                if (!popup.PopupForm.Bounds.Contains(pt))
+                                    popup.OnClose(true);
                             }
                             break;
                     }

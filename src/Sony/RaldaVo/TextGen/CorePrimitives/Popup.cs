@@ -86,7 +86,8 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 			public bool PreFilterMessage(ref Message message)
 			{
 				// Sees the mouse-down messages, both client and non-client, before they are
-				// dispatched. It always returns false, so every message still reaches its window.
+				// dispatched, and dismisses the popup as external when the cursor is outside it.
+				// It always returns false, so every message still reaches its window.
 				if (popup != null)
 				{
 					switch (message.Msg)
@@ -98,6 +99,8 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 						case WM_RBUTTONDOWN:
 						case WM_MBUTTONDOWN:
 							Point pt = Cursor.Position;
+							if (!popup.PopupForm.Bounds.Contains(pt))
+								popup.OnClose(true);
 							break;
 						default:
 							break;
