@@ -104,6 +104,7 @@ namespace RaldaVo.Tests
 			queue.BusyStateChanged += busy => { busyStates.Add(busy); if (!busy) idle.Set(); };
 			Action<string> work = s => { Thread.Sleep(20); done.Add(s); };
 			queue.QueueWorkItem("a", false, work, null, new object[] { "1" });
+			queue.QueueWorkItem("a", false, new Action(() => { throw new InvalidOperationException("dropped"); }), null, null);
 			queue.QueueWorkItem("a", false, work, null, new object[] { "2" });
 			Assert.True(idle.WaitOne(5000));
 			Assert.Equal(new[] { "1", "2" }, done);
@@ -189,6 +190,16 @@ namespace RaldaVo.Tests
 			Assert.Null(DataBinding.GetProperty(model, "Child.Name"));
 			Assert.Null(DataBinding.GetProperty(model, "Items.[7].Name"));
 			Assert.False(DataBinding.Exists(model, "Child.Name"));
+
+			// Nothing is written behind a null link, neither on a plain path nor at a range's target.
+			Item item = new Item();
+			Assert.Null(DataBinding.SetProperty(item, "Tag.Name", "x"));
+			Assert.Null(item.Tag);
+			model = new Model(2);
+			model.Items[0].Tag = new Item();
+			DataBinding.SetProperty(model, "Items.[0:1].Tag.Name", "x");
+			Assert.Equal("x", ((Item)model.Items[0].Tag).Name);
+			Assert.Null(model.Items[1].Tag);
 		}
 
 		[Fact]
@@ -217,6 +228,9 @@ namespace RaldaVo.Tests
 			Assert.Equal("False", DataBinding.GetProperty(model, "Enabled", typeof(string)));
 			DataBinding.SetProperty(model, "Scale", "7");
 			Assert.Equal(7.0, model.Scale);
+			model.Words = "w";
+			DataBinding.SetProperty(model, "Words", null);
+			Assert.Null(model.Words);
 		}
 
 		[Fact]
@@ -276,6 +290,22 @@ namespace RaldaVo.Tests
 		}
 
 		[Fact]
+		public void APregeneratedContractIsFoundBesideTheAssemblyAndListedOnce()
+		{
+			Assembly probes = Helpers.PregeneratedProbes();
+			MemoryStream stream = new MemoryStream();
+			SerializerCache.Serialize(Activator.CreateInstance(probes.GetType("Probe")), stream);
+			Assert.Contains("<Pregenerated", System.Text.Encoding.UTF8.GetString(stream.ToArray()));
+
+			// A type the contract refuses gets a runtime serializer, and the contract is not listed again.
+			System.Collections.IList contracts = (System.Collections.IList)typeof(SerializerCache).GetField("contracts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SerializerCache.Instance);
+			int count = contracts.Count;
+			Assert.NotNull(SerializerCache.Instance.GetSerializer(probes.GetType("Other")).Serializer);
+			SerializerCache.Instance.GetSerializer(probes.GetType("Other"));
+			Assert.Equal(count, contracts.Count);
+		}
+
+		[Fact]
 		public void LocalizedLoadFallsBackToParentThenNeutral()
 		{
 			CultureInfo saved = Thread.CurrentThread.CurrentCulture;
@@ -307,6 +337,17 @@ namespace RaldaVo.Tests
 			stream.Position = 0;
 			SerializableSortedList<string, object> itemsBack = (SerializableSortedList<string, object>)SerializerCache.Deserialize(stream, true, items.GetType());
 			Assert.Equal("ex", ((Item)itemsBack["x"]).Name);
+
+			// alternatetype is read after namespace declarations too.
+			string xml = "<SerializableSortedListOfStringObject xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" alternatetype=\"RaldaVo.Tests.Item,RaldaVo.TextGen.CorePrimitives.Tests\">" +
+				"<element><key><string>x</string></key><value><Item><Name>ex</Name></Item></value></element></SerializableSortedListOfStringObject>";
+			itemsBack = (SerializableSortedList<string, object>)SerializerCache.Deserialize(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)), true, items.GetType());
+			Assert.Equal("ex", ((Item)itemsBack["x"]).Name);
+
+			// A null first value is written with the object serializer.
+			SerializableSortedList<string, object> sparse = new SerializableSortedList<string, object> { { "a", null }, { "b", "s" } };
+			SerializableSortedList<string, object> sparseBack = (SerializableSortedList<string, object>)SerializerCache.CloneUsingXmlSerialization(sparse);
+			Assert.Equal(new object[] { null, "s" }, sparseBack.Values);
 		}
 
 		[Fact]
@@ -385,12 +426,6 @@ namespace RaldaVo.Tests
 			}
 		}
 
-		class ActivationProbe : Popup
-		{
-			public ActivationProbe(Form parent, Form form, PopupDismissedHandler handler) : base(parent, form, handler) { }
-			public void Deactivate() { Message m = Message.Create(IntPtr.Zero, 0x001C, IntPtr.Zero, IntPtr.Zero); WndProc(ref m); }
-		}
-
 		[Fact]
 		public void PopupIsDismissedWhenTheApplicationIsDeactivated()
 		{
@@ -399,11 +434,12 @@ namespace RaldaVo.Tests
 				parent.Show();
 				Form form = new Form();
 				List<bool> told = new List<bool>();
-				ActivationProbe popup = new ActivationProbe(parent, form, (sender, f, external) => told.Add(external));
-				popup.Deactivate();
-				Assert.Empty(told);
+				Popup popup = new Popup(parent, form, (sender, f, external) => told.Add(external));
 				popup.Show(new Point(5, 5));
-				popup.Deactivate();
+				// WM_ACTIVATEAPP, sent to the pop-up form's own window: activation, then deactivation.
+				Helpers.Send(form.Handle, 0x001C, 1);
+				Assert.Empty(told);
+				Helpers.Send(form.Handle, 0x001C, 0);
 				Assert.Equal(new[] { true }, told);
 				Assert.False(form.Visible);
 			}

@@ -1,6 +1,8 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -17,6 +19,7 @@ namespace RaldaVo.Tests
 	{
 		public string Name { get; set; }
 		public double Value { get; set; }
+		public object Tag { get; set; }
 		[XmlIgnore]
 		public bool Posted;
 
@@ -77,6 +80,40 @@ namespace RaldaVo.Tests
 
 	public static class Helpers
 	{
+		static Assembly probes;
+
+		/// <summary>
+		/// Builds Probes.dll (classes Probe and Other) in a folder of its own, with a Probes.XmlSerializers.dll
+		/// beside it whose contract serializes Probe alone, under the root "Pregenerated".
+		/// </summary>
+		public static Assembly PregeneratedProbes()
+		{
+			if (probes == null)
+			{
+				string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "probes-" + Guid.NewGuid().ToString("N"))).FullName;
+				CodeDomProvider compiler = CodeDomProvider.CreateProvider("CSharp");
+				compiler.CompileAssemblyFromSource(new CompilerParameters(new[] { "System.Xml.dll" }, Path.Combine(dir, "Probes.XmlSerializers.dll")),
+					"namespace Microsoft.Xml.Serialization.GeneratedAssembly { using System.Xml.Serialization; public class XmlSerializerContract : XmlSerializerImplementation {" +
+					" public override bool CanSerialize(System.Type type) { return type.Name == \"Probe\"; }" +
+					" public override XmlSerializer GetSerializer(System.Type type) { return new XmlSerializer(type, new XmlRootAttribute(\"Pregenerated\")); } } }");
+				compiler.CompileAssemblyFromSource(new CompilerParameters(new string[0], Path.Combine(dir, "Probes.dll")), "public class Probe { } public class Other { }");
+				probes = Assembly.LoadFrom(Path.Combine(dir, "Probes.dll"));
+			}
+			return probes;
+		}
+
+		/// <summary>
+		/// Delivers a message to a window handle through Mono's message dispatch, as the system would.
+		/// </summary>
+		public static void Send(IntPtr handle, int msg, int wParam)
+		{
+			Type xplatui = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI");
+			Type msgType = typeof(Form).Assembly.GetType("System.Windows.Forms.Msg");
+			MethodInfo send = xplatui.GetMethod("SendMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null,
+				new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null);
+			send.Invoke(null, new object[] { handle, Enum.ToObject(msgType, msg), (IntPtr)wParam, IntPtr.Zero });
+		}
+
 		/// <summary>
 		/// Runs a form's message loop on a thread of its own and returns the form once it is shown.
 		/// </summary>

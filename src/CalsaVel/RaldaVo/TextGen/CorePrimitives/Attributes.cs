@@ -249,7 +249,7 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 					if (ItemClass == PropertyClass.Normal)
 					{
 						Type typesrc = Info.PropertyType;
-						if (!(typesrc.IsAssignableFrom(val.GetType())))
+						if (val != null && !(typesrc.IsAssignableFrom(val.GetType())))
 						{
 							// Try conversions
 							val = Convert(typesrc, val);
@@ -419,7 +419,10 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 					// otherwise its container's
 					if (LastItem.Info != null)
 						return LastItem.Info.PropertyType;
-					return Chain.Count > 1 ? Chain[Chain.Count - 2].Info.PropertyType : null;
+					if (Chain.Count > 1 && Chain[Chain.Count - 2].Info != null)
+						return Chain[Chain.Count - 2].Info.PropertyType;
+					// Two index levels in a row: the container is the inner list itself.
+					return Chain.Count > 1 ? LastItem.Object.GetType() : null;
 				}
 			}
 
@@ -505,6 +508,9 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 							DataBinding.IndexPropertyString(null, index) :
 							DataBinding.IndexPropertyString(null, index) + "." + chain.FlatPath(level + 1, -1));
 						PropertyChain subchain = new PropertyChain(chain.DataContext, path);
+						// A target behind a null link is skipped; it has nothing to write to.
+						if (subchain.HasMissingLinks)
+							continue;
 
 						// Places the index within its range: [2:6] at index 4 gives 0.5. A nested
 						// range's rank replaces the outer one.
@@ -607,6 +613,13 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 		public static object SetProperty(object obj, string path, object newvalue, out bool peerModifier)
 		{
 			PropertyChain chain = new PropertyChain(obj, path);
+			// As with GetProperty, a null link gives null and nothing is written; in a range, only
+			// the targets behind a null link are skipped.
+			if (chain.HasMissingLinks && !chain.HasMultipleTargets)
+			{
+				peerModifier = false;
+				return null;
+			}
 			// A failure at any target stops the rest and is swallowed. Earlier writes remain, and
 			// peerModifier is then false.
 			try {

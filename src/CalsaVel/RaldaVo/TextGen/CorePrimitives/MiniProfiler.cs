@@ -187,19 +187,27 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 		[Conditional("hidethis")]
 		public static void Report()
 		{
+			TextWriterTraceListener traceFile = null;
 			try
 			{
 				// Output is routed to profile.txt in the user's documents folder through a Trace
-				// listener, which is removed and closed afterwards.
+				// listener, which is removed and closed afterwards, also when the report fails.
 				string fileName = Environment.GetFolderPath(Environment.SpecialFolder.Personal) +
 					"\\profile.txt";
-				TextWriterTraceListener traceFile = new TextWriterTraceListener(fileName);
+				traceFile = new TextWriterTraceListener(fileName);
 
 				Trace.Listeners.Add(traceFile);
 				Trace.WriteLine("");
 
 				MiniProfiler singleton = Instance;
-				foreach (DictionaryEntry record in singleton.threadStorageList)
+				// A copy taken under the lock, so threads that start profiling meanwhile cannot
+				// break the walk.
+				SortedList threads;
+				lock (singleton.threadStorageList)
+				{
+					threads = (SortedList)singleton.threadStorageList.Clone();
+				}
+				foreach (DictionaryEntry record in threads)
 				{
 					MiniProfiler.ThreadStorage threadRecord = (MiniProfiler.ThreadStorage)record.Value;
 
@@ -229,12 +237,18 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 					Trace.WriteLine(String.Format("Average iteration time[{0}] {1:.####}ms", numIterations, allMs));
 					Trace.WriteLine("");
 				}
-				Trace.Listeners.Remove(traceFile);
-				traceFile.Close();
 			}
 			catch(Exception e)
 			{
 				throw e;
+			}
+			finally
+			{
+				if (traceFile != null)
+				{
+					Trace.Listeners.Remove(traceFile);
+					traceFile.Close();
+				}
 			}
 		}
 	}

@@ -5,8 +5,8 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 {
     /// <summary>
     /// NativeWindow that closes an owned pop-up form when the application is deactivated or the
-    /// form itself closes; its WndProc only receives messages once a handle has been assigned to
-    /// it.
+    /// form itself closes; while shown it holds the form's handle, so its WndProc sees the form's
+    /// messages.
     /// </summary>
     public class Popup : NativeWindow
     {
@@ -36,6 +36,7 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
             // never sees clicks from before the pop-up existed.
             PopupForm.Show();
             PopupForm.Activate();
+            AssignHandle(PopupForm.Handle);
 
             filter = new PopupCancelFilter(this);
             filter.Attach();
@@ -57,6 +58,7 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
                 Parent.RemoveOwnedForm(PopupForm);
                 filter.Detach();
                 filter = null;
+                ReleaseHandle();
                 PopupForm.Close();
             }
 

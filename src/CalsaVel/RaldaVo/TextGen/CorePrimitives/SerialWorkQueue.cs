@@ -147,9 +147,17 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 
                     if (work != null)
                     {
-                        // An exception thrown by the work delegate ends the thread, since only
-                        // interruption is caught.
-                        work.Work.DynamicInvoke(work.Args);
+                        // A work delegate that throws is dropped and the queue goes on; an
+                        // interruption from Dispose still ends the thread.
+                        try
+                        {
+                            work.Work.DynamicInvoke(work.Args);
+                        }
+                        catch (System.Reflection.TargetInvocationException e)
+                        {
+                            if (e.InnerException is System.Threading.ThreadInterruptedException)
+                                throw e.InnerException;
+                        }
                         int count = 0;
                         lock (listQueue)
                         {

@@ -24,12 +24,10 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
         void IXmlSerializable.ReadXml(XmlReader reader)
         {
             Type effectiveValueType = typeof(TValue);
-            // Only the first attribute is checked, so alternatetype must come first to take
-            // effect.
+            // alternatetype takes effect wherever it stands among the attributes.
             if ( reader.HasAttributes)
             {
-                reader.MoveToFirstAttribute();
-                if (reader.Name == "alternatetype")
+                if (reader.MoveToAttribute("alternatetype"))
                     effectiveValueType = Type.GetType(reader.Value);
                 reader.MoveToContent();
             }
@@ -98,8 +96,8 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
             bool includeType = false;
 
             // With object values, every value is written with the serializer of the first value's
-            // type, so all values must share that type.
-            if (effectiveValueType.Equals(typeof(Object)) && this.Values.Count > 0)
+            // type, so all values must share that type; a null first value keeps the object one.
+            if (effectiveValueType.Equals(typeof(Object)) && this.Values.Count > 0 && this.Values[0] != null)
             {
                 effectiveValueType = Values[0].GetType();
                 includeType = true;

@@ -118,8 +118,8 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
         int misses = 0;
         int count = 0;
 		/// <summary>
-		/// A contract is added on each miss where one is found, so the list can hold several
-		/// contracts for one assembly.
+		/// A contract found on a miss is added once; a contract of the same type already listed
+		/// is not added again.
 		/// </summary>
 		public SerializerCache.SerializerElement GetSerializer(Type type)
 		{
@@ -127,7 +127,7 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
             if (serializer == null)
 			{
 				XmlSerializerImplementation contract = FindPregeneratedContract(type);
-				if (contract != null)
+				if (contract != null && !contracts.Exists(c => c.GetType() == contract.GetType()))
 				{
 					AddSerializerImplementation(contract);
 					serializer = GetSerializerFromContracts(type);
@@ -164,9 +164,10 @@ namespace CalsaVel.RaldaVo.TextGen.CorePrimitives
 
             object obj = null;
 
-            SerializerCache.SerializerElement xs = Instance.GetSerializer(type);
+            SerializerCache.SerializerElement xs = null;
             try
             {
+                xs = Instance.GetSerializer(type);
                 // IPostDeserialize objects get a chance to rebuild derived state after loading.
                 obj = xs.Serializer.Deserialize(stream);
                 IPostDeserialize post = obj as IPostDeserialize;

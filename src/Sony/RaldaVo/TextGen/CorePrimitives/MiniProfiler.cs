@@ -454,6 +454,8 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 		{
 
+			TextWriterTraceListener writer = null;
+
 			try
 
 			{
@@ -464,7 +466,7 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 
 
-				TextWriterTraceListener writer = new TextWriterTraceListener(fileName);
+				writer = new TextWriterTraceListener(fileName);
 
 
 
@@ -480,8 +482,19 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 
 
-				// Walks the thread table without taking its lock.
-				foreach (DictionaryEntry entry in pf.threadStorageList)
+				// Walks a copy of the thread table taken under its lock, so a thread that starts
+				// profiling meanwhile cannot break the walk.
+				SortedList threads;
+
+				lock (pf.threadStorageList)
+
+				{
+
+					threads = (SortedList)pf.threadStorageList.Clone();
+
+				}
+
+				foreach (DictionaryEntry entry in threads)
 
 				{
 
@@ -555,12 +568,6 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 				Trace.Flush();
 
-				// The listener is removed and closed after the flush, so later Trace output does
-				// not go to profile.txt.
-				Trace.Listeners.Remove(writer);
-
-				writer.Close();
-
 			}
 
 			catch(Exception ex)
@@ -568,6 +575,24 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 			{
 
 				throw ex;
+
+			}
+
+			finally
+
+			{
+
+				// The listener is removed and closed after the flush, or after a failure, so later
+				// Trace output does not go to profile.txt.
+				if (writer != null)
+
+				{
+
+					Trace.Listeners.Remove(writer);
+
+					writer.Close();
+
+				}
 
 			}
 

@@ -177,6 +177,8 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 			Parent.AddOwnedForm(PopupForm);
 			PopupForm.Show();
 			PopupForm.Activate();
+			// Taking the form's handle routes its messages, WM_ACTIVATE among them, to WndProc.
+			AssignHandle(PopupForm.Handle);
 			// The filter is created only after Show, and it also marks the popup as open. OnClose
 			// and WndProc act only while it is non-null.
 			filter = new PopupCancelFilter(this);
@@ -200,6 +202,7 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 				Parent.RemoveOwnedForm(PopupForm);
 				filter.Detach();
 				filter = null;
+				ReleaseHandle();
 				// Close raises Closed, which calls OnClose again; the filter is already cleared,
 				// so that call does nothing.
 				PopupForm.Close();

@@ -622,8 +622,8 @@ public class DataBinding
 				if (ItemClass == PropertyClass.Normal)
 				{
 					Type propertyType = Info.PropertyType;
-					// val must be non-null; a null value throws before the setter is reached.
-					if (!propertyType.IsAssignableFrom(val.GetType()))
+					// A null value goes to the setter as it is.
+					if (val != null && !propertyType.IsAssignableFrom(val.GetType()))
 					{
 						val = Convert(propertyType, val);
 					}
@@ -724,11 +724,16 @@ public class DataBinding
 				{
 					return LastItem.Info.PropertyType;
 				}
-				if (Chain.Count > 1)
+				if (Chain.Count > 1 && Chain[Chain.Count - 2].Info != null)
 				{
 					// An index level carries no PropertyInfo, so the type comes from the property
 					// one level up, which is the list's type rather than the item's.
 					return Chain[Chain.Count - 2].Info.PropertyType;
+				}
+				if (Chain.Count > 1)
+				{
+					// Two index levels in a row: the container is the inner list itself.
+					return LastItem.Object.GetType();
 				}
 				return null;
 			}
@@ -902,6 +907,11 @@ public class DataBinding
 				// reusing the parent chain's objects.
 				string path = prefix + (isLast ? DataBinding.IndexPropertyString(null, i) : (DataBinding.IndexPropertyString(null, i) + "." + chain.FlatPath(level + 1, -1)));
 				PropertyChain propertyChain = new PropertyChain(chain.DataContext, path);
+				// A target behind a null link is skipped; it has nothing to write to.
+				if (propertyChain.HasMissingLinks)
+				{
+					continue;
+				}
 				// Rank runs from 0.0 at the first index to 1.0 at the last; for the range 2:6,
 				// index 4 gets (4-2)/(6-2) = 0.5.
 				double rank = ((propertyLevel.ListIndex != propertyLevel.ListIndexLast) ? ((double)(i - propertyLevel.ListIndex) / (double)(propertyLevel.ListIndexLast - propertyLevel.ListIndex)) : 0.0);
@@ -1050,6 +1060,13 @@ public class DataBinding
 	public static object SetProperty(object obj, string path, object newvalue, out bool peerModifier)
 	{
 		PropertyChain propertyChain = new PropertyChain(obj, path);
+		// As with GetProperty, a null link gives null and nothing is written; in a range, only the
+		// targets behind a null link are skipped.
+		if (propertyChain.HasMissingLinks && !propertyChain.HasMultipleTargets)
+		{
+			peerModifier = false;
+			return null;
+		}
 		try
 		{
 			// Failures while setting are swallowed and only reset peerModifier; the value read

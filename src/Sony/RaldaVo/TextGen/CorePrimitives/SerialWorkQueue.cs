@@ -376,9 +376,20 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 						working = true;
 
-						// An exception from the work is wrapped in TargetInvocationException and
-						// ends the worker thread. Later items are then never run.
-						item.Work.DynamicInvoke(item.Args);
+						// An exception from the work is wrapped in TargetInvocationException; the
+						// item is dropped and later items still run. An interruption from Dispose
+						// still ends the worker thread.
+						try
+						{
+							item.Work.DynamicInvoke(item.Args);
+						}
+						catch (System.Reflection.TargetInvocationException ex)
+						{
+							if (ex.InnerException is ThreadInterruptedException)
+							{
+								throw ex.InnerException;
+							}
+						}
 
 						working = false;
 

@@ -48,11 +48,8 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 				//get Attribute named alternatetype which holds an alternate Type for the value
 
-				reader.MoveToFirstAttribute();
-
-				// Only the first attribute is checked, so "alternatetype" is read only when it
-				// comes first on the element.
-				if(reader.Name == "alternatetype")
+				// "alternatetype" is found wherever it stands among the element's attributes.
+				if(reader.MoveToAttribute("alternatetype"))
 
 				{
 
@@ -192,7 +189,7 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 			//contents are not null and differ from the TValue type
 
-			if (altType.Equals(typeof(object)) && this.Values.Count > 0)
+			if (altType.Equals(typeof(object)) && this.Values.Count > 0 && this.Values[0] != null)
 
 			{
 

@@ -313,12 +313,12 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 				XmlSerializerImplementation contract = FindPregeneratedContract(type);
 
-				if (contract != null)
+				if (contract != null && !contracts.Exists(c => c.GetType() == contract.GetType()))
 
 				{
 
 					// Adding the contract lets later calls for any type it handles skip the file
-					// probe.
+					// probe. A contract already listed is not added again.
 					AddSerializerImplementation(contract);
 
 					xmls = GetSerializerFromContracts(type);
@@ -377,11 +377,13 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 
 
-			SerializerElement element = Instance.GetSerializer(type);
+			SerializerElement element = null;
 
 			try
 
 			{
+
+				element = Instance.GetSerializer(type);
 
 				o = element.Serializer.Deserialize(stream);
 
