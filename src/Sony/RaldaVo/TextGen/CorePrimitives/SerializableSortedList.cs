@@ -48,7 +48,6 @@ namespace Sony.RaldaVo.TextGen.CorePrimitives
 
 				//get Attribute named alternatetype which holds an alternate Type for the value
 
-				// "alternatetype" is found wherever it stands among the element's attributes.
 				if(reader.MoveToAttribute("alternatetype"))
 
 				{
